@@ -66,7 +66,7 @@ internal sealed class PatchInstaller : IDisposable
         {
             // Removes whatever the group patched before the throw, so no half-installed hooks
             // remain.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             _plugin.Controller.Disable(affected);
             if (optional) _plugin.Log.LogWarning($"Optional {name} hook unavailable: {ex.Message}");
             else _plugin.Log.LogError($"{name} hooks unavailable: {ex}");
@@ -85,7 +85,7 @@ internal sealed class PatchInstaller : IDisposable
         h.Patch(method, pre is null ? null : Callback(pre), post is null ? null : Callback(post), finalizer: final is null ? null : Callback(final));
     }
 
-    public void Dispose() { foreach (var h in _groups) h.UnpatchSelf(); _groups.Clear(); }
+    public void Dispose() { foreach (var h in _groups) h.UnpatchAll(h.Id); _groups.Clear(); }
 }
 
 internal static class Hooks
