@@ -61,7 +61,8 @@ public sealed class GameHost : IDisposable
     public float Microphone { get; set; }
     public Tally Seen { get; private set; } = new();
 
-    public bool Logged(string text) { lock (_log) return _log.Any(line => line.Contains(text)); }
+    /// <summary>How many lines written to the console so far contain the text.</summary>
+    public int Logged(string text) { lock (_log) return _log.Count(line => line.Contains(text)); }
 
     /// <summary>As BepInEx does: a GameObject given the plug-in's component, whose Awake runs at once.</summary>
     public void LoadPlugin() => (PluginObject = Spawn("BepInEx_Manager")).AddComponent<Plugin>();
@@ -76,7 +77,7 @@ public sealed class GameHost : IDisposable
     public bool WaitReady(TimeSpan cap)
     {
         var clock = Stopwatch.StartNew();
-        while (!Logged($"Reaction PCM prepared: {Rate} Hz"))
+        while (Logged($"Reaction PCM prepared: {Rate} Hz") == 0)
         {
             if (clock.Elapsed > cap) return false;
             Frame();
