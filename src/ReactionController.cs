@@ -50,14 +50,14 @@ internal sealed class ReactionController
         // Passing the current pass-out value as the previous sample means a value already past 0.5
         // cannot count as a crossing on the first observation.
         _warning.Reset(character?.data.passOutValue ?? 0f);
-        // A grab within the last 0.35 s is treated as an ongoing pull, so the next Helping call
+        // A grab within the last EndGap is treated as an ongoing pull, so the next Helping call
         // continues that episode instead of starting one.
-        var wasHit = character != null && character.data.sinceGrabFriend < 0.35f;
+        var wasHit = character != null && character.data.sinceGrabFriend < ActivityEpisode.EndGap;
         _pulling.Reset(now, wasHit);
         _pulled.Reset(now, wasHit);
-        // Mirrors the exhausted wall-slide test in Tick, with a downward speed of at least 1,
-        // matching FallingEpisode.MinSlideSpeed.
-        var climbing = character != null && character.data.isClimbing && character.data.outOfStaminaFor > 0f && character.data.avarageVelocity.y <= -1f;
+        // Mirrors the exhausted wall-slide test in Tick, with a downward speed of at least
+        // FallingEpisode.MinSlideSpeed.
+        var climbing = character != null && character.data.isClimbing && character.data.outOfStaminaFor > 0f && character.data.avarageVelocity.y <= -FallingEpisode.MinSlideSpeed;
         // A character already airborne long enough, or already sliding, is marked consumed so the
         // fall in progress does not trigger after binding.
         _fall.Reset(character != null && !character.data.isGrounded && (climbing || character.data.sinceGrounded >= FallingEpisode.MinAirTime));
@@ -608,8 +608,8 @@ internal sealed class VoiceSession
     private readonly IVoiceControl _control;
     private bool _vanillaTransmit;
     private readonly DetectionOverride _detection = new();
-    private readonly float[]?[] _pending = new float[7][];
-    private readonly float[] _gains = new float[7];
+    private readonly float[]?[] _pending = new float[ReactionIds.Count][];
+    private readonly float[] _gains = new float[ReactionIds.Count];
 
     public VoiceSession(LocalVoice voice, IVoiceControl control, bool microphoneRequested, bool allowed)
     {

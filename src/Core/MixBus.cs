@@ -18,10 +18,9 @@ internal sealed class MixBus
 
     private readonly int _sampleRate;
     /// <summary>
-    /// One slot per ReactionId value, indexed by the enum, so this length must match the enum's
-    /// member count.
+    /// One slot per ReactionId value, indexed by the enum.
     /// </summary>
-    private readonly Slot[] _slots = new Slot[7];
+    private readonly Slot[] _slots = new Slot[ReactionIds.Count];
     private int _active;
     private readonly object _sync = new();
     public MixBus(int sampleRate)

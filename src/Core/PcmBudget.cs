@@ -18,7 +18,7 @@ internal sealed class Cooldowns
     /// <summary>
     /// Negative infinity makes every reaction ready on first use and after Reset.
     /// </summary>
-    private readonly double[] _last = new double[7];
+    private readonly double[] _last = new double[ReactionIds.Count];
     public Cooldowns() => Reset();
     public bool Ready(ReactionId id, double now, double seconds) => now - _last[(int)id] >= seconds;
     public void Accepted(ReactionId id, double now) => _last[(int)id] = now;
