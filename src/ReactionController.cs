@@ -52,15 +52,15 @@ internal sealed class ReactionController
         _warning.Reset(character?.data.passOutValue ?? 0f);
         // A grab within the last EndGap is treated as an ongoing pull, so the next Helping call
         // continues that episode instead of starting one.
-        var wasHit = character != null && character.data.sinceGrabFriend < ActivityEpisode.EndGap;
-        _pulling.Reset(now, wasHit);
-        _pulled.Reset(now, wasHit);
+        var grabbing = character != null && character.data.sinceGrabFriend < ActivityEpisode.EndGap;
+        _pulling.Reset(now, grabbing);
+        _pulled.Reset(now, grabbing);
         // Mirrors the exhausted wall-slide test in Tick, with a downward speed of at least
         // FallingEpisode.MinSlideSpeed.
-        var climbing = character != null && character.data.isClimbing && character.data.outOfStaminaFor > 0f && character.data.avarageVelocity.y <= -FallingEpisode.MinSlideSpeed;
+        var sliding = character != null && character.data.isClimbing && character.data.outOfStaminaFor > 0f && character.data.avarageVelocity.y <= -FallingEpisode.MinSlideSpeed;
         // A character already airborne long enough, or already sliding, is marked consumed so the
         // fall in progress does not trigger after binding.
-        _fall.Reset(character != null && !character.data.isGrounded && (climbing || character.data.sinceGrounded >= FallingEpisode.MinAirTime));
+        _fall.Reset(character != null && !character.data.isGrounded && (sliding || character.data.sinceGrounded >= FallingEpisode.MinAirTime));
     }
 
     public void Disable(params ReactionId[] ids)
@@ -80,16 +80,16 @@ internal sealed class ReactionController
         if (!_available[(int)ReactionId.Falling]) return;
         var character = Character;
         if (character == null) return;
-        var climbing = character.data.isClimbing && character.data.outOfStaminaFor > 0f;
+        var exhaustedClimb = character.data.isClimbing && character.data.outOfStaminaFor > 0f;
         var velocityY = character.data.avarageVelocity.y;
         // Holding a climb with stamina left counts as stable and re-arms the fall episode; only an
         // exhausted climb is treated as sliding.
-        var stable = character.data.isGrounded || character.data.isClimbingAnything && !climbing;
+        var stable = character.data.isGrounded || character.data.isClimbingAnything && !exhaustedClimb;
         var eligible = Conscious(character) && !stable && !character.data.isCarried;
-        if (_fall.Observe(Time.unscaledTimeAsDouble, eligible, stable, character.data.sinceGrounded, velocityY, climbing))
+        if (_fall.Observe(Time.unscaledTimeAsDouble, eligible, stable, character.data.sinceGrounded, velocityY, exhaustedClimb))
         {
             Debug(ReactionId.Falling,
-                "detected " + (climbing ? "wall slide" : "free fall") + ": " +
+                "detected " + (exhaustedClimb ? "wall slide" : "free fall") + ": " +
                 $"air={character.data.sinceGrounded:F2}s, vy={velocityY:F2}, " +
                 $"stamina={character.data.currentStamina:F3}+{character.data.extraStamina:F3}");
             Emit(ReactionId.Falling);
