@@ -1,8 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
-using Photon.Pun;
 using PeakReactionAudio.Core;
 
 namespace PeakReactionAudio;
@@ -10,7 +9,7 @@ namespace PeakReactionAudio;
 internal sealed class PatchInstaller : IDisposable
 {
     private readonly Plugin _plugin;
-    private readonly System.Collections.Generic.List<Harmony> _groups = new();
+    private readonly List<Harmony> _groups = new();
 
     public PatchInstaller(Plugin plugin) => _plugin = plugin;
 

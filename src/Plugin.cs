@@ -2,12 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
 using PeakReactionAudio.Core;
-using Photon.Pun;
-using UnityEngine;
 
 namespace PeakReactionAudio;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using HarmonyLib;
 using Photon.Pun;
