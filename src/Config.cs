@@ -29,8 +29,8 @@ internal sealed class ModConfig
         foreach (ReactionId id in Enum.GetValues(typeof(ReactionId))) Events[(int)id] = new(config, id);
     }
     /// <summary>
-    /// Clamps any float entry to 0 to 300, using fallback when the value is out of range or invalid
-    /// per Limits.Clamp.
+    /// Clamps any float entry to 0 to 300, using fallback when the value is NaN or infinite, per
+    /// Limits.Clamp.
     /// </summary>
     public static float Safe(ConfigEntry<float> entry, float fallback) => Limits.Clamp(entry.Value, 0f, 300f, fallback);
     public ConfigEntry<bool> Enabled { get; }
